@@ -8,8 +8,7 @@ using Xunit;
 
 public class PeakNormaliseTests
 {
-    // Writes a 1000 Hz 16-bit mono wave and its properties, runs the step, and returns the saved
-    // wave's bytes and properties.
+    // Runs the step on a wave of the samples; returns the saved wave and properties.
     static (byte[] Wave, string Properties) Normalise(short[] samples, string builtAsset, params string[] options)
     {
         string dir = Directory.CreateTempSubdirectory().FullName;
@@ -17,15 +16,9 @@ public class PeakNormaliseTests
         BinaryWriter writer = new BinaryWriter(File.Create(paths[0]));
         writer.Write("RIFF"u8);
         writer.Write(36 + samples.Length * 2);
+        // fmt: PCM, one channel, 1000 Hz, 2000 bytes a second, two-byte blocks of 16 bits.
         writer.Write("WAVEfmt "u8);
-        writer.Write(16);
-        // PCM, one channel, 1000 Hz, 2000 bytes a second, two-byte blocks of 16 bits.
-        writer.Write((short)1);
-        writer.Write((short)1);
-        writer.Write(1000);
-        writer.Write(2000);
-        writer.Write((short)2);
-        writer.Write((short)16);
+        writer.Write(Convert.FromHexString("1000000001000100E8030000D007000002001000"));
         writer.Write("data"u8);
         writer.Write(samples.Length * 2);
         writer.Write(samples.SelectMany(BitConverter.GetBytes).ToArray());
