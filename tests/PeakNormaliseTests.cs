@@ -33,7 +33,8 @@ public class PeakNormaliseTests
     [Fact]
     public void ScalesPeakToMinus2dBFSAndRecordsHeadRoom()
     {
-        short[] samples = { -13014, 1000, 0 };
+        // The zeros give dither room to show: each has a one in four chance to move a step.
+        short[] samples = new short[] { -13014, 1000 }.Concat(new short[100]).ToArray();
         short[] expected = { -26027, 2000, 0 };
         var result = Normalise(samples, "");
         Assert.Equal(expected, Enumerable.Range(0, 3).Select(i => Sample(result.Wave, i)));
@@ -41,6 +42,7 @@ public class PeakNormaliseTests
 
         var dithered = Normalise(samples, "", "-dither");
         Assert.All(Enumerable.Range(0, 3), i => Assert.InRange(Sample(dithered.Wave, i), expected[i] - 1, expected[i] + 1));
+        Assert.Contains(Enumerable.Range(2, 100), i => Sample(dithered.Wave, i) != 0);
     }
 
     [Theory]
