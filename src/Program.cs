@@ -54,7 +54,7 @@ namespace audPeakNormalise
             }
 
             int peakLevel = 0;
-            int rmsStartPos = -1;
+            int silenceStartPos = -1;
             // Converts the dB threshold to a sample magnitude. The default of -64 dB gives 32767 ×
             // 10^-3.2 ≈ 20.
             int silenceSampleThreshold = (int)(Int16.MaxValue * Math.Pow(10, silenceVolumeThreshold / 20));
@@ -74,23 +74,23 @@ namespace audPeakNormalise
                     int curSample = i / 2;
                     if (absPeakLevel <= silenceSampleThreshold)
                     {
-                        if (rmsStartPos == -1)
+                        if (silenceStartPos == -1)
                         {
-                            rmsStartPos = curSample;
+                            silenceStartPos = curSample;
                         }
                     }
                     else
                     {
-                        if (rmsStartPos != -1)
+                        if (silenceStartPos != -1)
                         {
                             // A region is recorded only when a louder sample ends it. Quiet that
                             // runs to the end of the file is never marked.
-                            if (curSample - rmsStartPos > silenceMinDurationSamples)
+                            if (curSample - silenceStartPos > silenceMinDurationSamples)
                             {
-                                Console.WriteLine("Silent region from {0} to {1} - length {2} (threshold length {3}", rmsStartPos, curSample, curSample - rmsStartPos, silenceMinDurationSamples);
-                                silentRegions.Add(new SilentRegion() { startPos = rmsStartPos, endPos = curSample });
+                                Console.WriteLine("Silent region from {0} to {1} - length {2} (threshold length {3}", silenceStartPos, curSample, curSample - silenceStartPos, silenceMinDurationSamples);
+                                silentRegions.Add(new SilentRegion() { startPos = silenceStartPos, endPos = curSample });
                             }
-                            rmsStartPos = -1;
+                            silenceStartPos = -1;
                         }
                     }
                 }
