@@ -117,7 +117,7 @@ namespace audPeakNormalise
                 }
             }
 
-            // Calculate headroom in hundreds of dB
+            // Calculate headroom in hundredths of a dB
             int headroom = (int)Math.Floor(Math.Log10(scalar) * 20 * 100);
             // Headroom is the applied gain in hundredths of a dB, stored with its sign. A scalar
             // of 2.0 gives floor(602.06) = 602. Any reduction in level makes the value negative.
